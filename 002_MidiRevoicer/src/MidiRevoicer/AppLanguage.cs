@@ -1,0 +1,8 @@
+namespace MidiRevoicer;
+
+/// <summary>Podporované jazyky rozhraní aplikace.</summary>
+public enum AppLanguage
+{
+    Czech,
+    English,
+}
