@@ -3,8 +3,6 @@ using System.ComponentModel;
 
 namespace MidiRevoicer;
 
-public enum AppLanguage { Czech, English }
-
 public sealed class Loc : INotifyPropertyChanged
 {
     public static Loc Instance { get; } = new();
