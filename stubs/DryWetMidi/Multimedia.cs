@@ -214,9 +214,10 @@ public sealed class Playback : IDisposable
 
     private void NotesOff()
     {
-        foreach (var sounding in _sounding.Values)
-            _device.SendEvent(new NoteOffEvent(sounding.NoteNumber, sounding.OffVelocity) { Channel = sounding.Channel });
+        var sounding = _sounding.Values.ToList();
         _sounding.Clear();
+        foreach (var note in sounding)
+            _device.SendEvent(new NoteOffEvent(note.NoteNumber, note.OffVelocity) { Channel = note.Channel });
     }
 }
 

@@ -20,6 +20,19 @@ public enum SymbolRegular
     Play24 = '▶',
     Pause24 = '⏸',
     Search24 = 0x1F50D,
+    Stop24 = '⏹',
+    FolderOpen24 = 0x1F4C2,
+    History24 = 0x1F558,
+    TextBulletListLtr24 = '☰',
+    ArrowSync24 = 0x1F504,
+    Warning24 = '⚠',
+    ArrowSwap24 = '⇄',
+    Wand24 = 0x2728,
+    ArrowReset24 = '↺',
+    Save24 = 0x1F4BE,
+    MusicNote224 = '♫',
+    MoreHorizontal24 = '⋯',
+    QuestionCircle24 = '❔',
 }
 
 public enum ControlAppearance
