@@ -94,7 +94,8 @@ public sealed class Playback : IDisposable
             }
         }
         long end = steps.Select(s => s.Tick).DefaultIfEmpty().Max();
-        foreach (var start in open.Values.SelectMany(q => q)) AddNote(start.On, start.Tick, end, (SevenBitNumber)0);
+        foreach (var start in open.Values.SelectMany(q => q))
+            AddNote(start.On, start.Tick, Math.Max(end, start.Tick), (SevenBitNumber)0);
 
         // at the same tick, notes end before anything else happens
         foreach (var s in steps.OrderBy(s => s.Tick).ThenBy(s => s.NoteEnds ? 0 : 1))
