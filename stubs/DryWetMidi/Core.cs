@@ -221,7 +221,7 @@ public sealed class MidiFile
 
     public TimeDivision TimeDivision { get; set; } = new TicksPerQuarterNoteTimeDivision(480);
 
-    private short TicksPerQuarterNote => ((TicksPerQuarterNoteTimeDivision)TimeDivision).TicksPerQuarterNote;
+    internal short TicksPerQuarterNote => ((TicksPerQuarterNoteTimeDivision)TimeDivision).TicksPerQuarterNote;
 
     public static MidiFile Read(string filePath, ReadingSettings? settings = null)
     {

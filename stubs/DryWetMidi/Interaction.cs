@@ -113,7 +113,7 @@ public sealed class TempoMap
 
     internal TempoMap(MidiFile file)
     {
-        _ticksPerQuarterNote = ((TicksPerQuarterNoteTimeDivision)file.TimeDivision).TicksPerQuarterNote;
+        _ticksPerQuarterNote = file.TicksPerQuarterNote;
         foreach (var e in file.GetTimedEvents())
         {
             if (e.Event is SetTempoEvent tempo) _tempos.Add((e.Time, tempo.MicrosecondsPerQuarterNote));
