@@ -17,7 +17,8 @@ public static class LeadsheetExporter
         string pendingBreak = "";
         var pendingChords = new StringBuilder();
         bool started = false;
-        foreach (var row in rows.Where(r => !string.IsNullOrWhiteSpace(r.Text)))
+        // a karaoke header row (@KMIDI, @T title...) is no lyric
+        foreach (var row in rows.Where(r => !string.IsNullOrWhiteSpace(r.Text) && !r.Text.TrimStart('/', '\\').StartsWith('@')))
         {
             if (started && row.Text[0] == '\\') pendingBreak = @"\par\par ";
             else if (started && row.Text[0] == '/' && pendingBreak.Length == 0) pendingBreak = @"\par ";
