@@ -17,12 +17,12 @@ public static class LeadsheetExporter
         string pendingBreak = "";
         var pendingChords = new StringBuilder();
         bool started = false;
-        // a karaoke header row (@KMIDI, @T title...) is no lyric
-        foreach (var row in rows.Where(r => !string.IsNullOrWhiteSpace(r.Text) && !r.Text.TrimStart('/', '\\').StartsWith('@')))
+        foreach (var row in rows.Where(r => !string.IsNullOrWhiteSpace(r.Text)))
         {
+            var text = row.Text.TrimStart('/', '\\');
+            if (text.StartsWith('@')) continue; // a karaoke header row (@KMIDI, @T title...) is no lyric
             if (started && row.Text[0] == '\\') pendingBreak = @"\par\par ";
             else if (started && row.Text[0] == '/' && pendingBreak.Length == 0) pendingBreak = @"\par ";
-            var text = row.Text.TrimStart('/', '\\');
             if (Chord.IsMatch(text))
             {
                 // a chord waits for its syllable, after the syllable's line or verse break
