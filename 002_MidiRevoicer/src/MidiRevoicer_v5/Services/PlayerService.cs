@@ -138,7 +138,7 @@ public sealed class PlayerService : IDisposable
         // A reset SysEx clears part setup — re-apply ours right after
         if (midiEvent is SysExEvent sysEx && MidiResets.IsResetSysEx(sysEx))
         {
-            if (_rows.Any(r => r.MappedSound is not null))
+            if (_rows.Any(r => r.MappedSound is not null || r.VolumeOverridden || r.PanOverridden))
                 ReapplySetupAfterReset();
             return midiEvent;
         }
