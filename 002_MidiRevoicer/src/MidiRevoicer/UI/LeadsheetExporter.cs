@@ -23,7 +23,7 @@ public static class LeadsheetExporter
             if (text.StartsWith('@')) continue; // a karaoke header row (@KMIDI, @T title...) is no lyric
             if (started && row.Text[0] == '\\') pendingBreak = @"\par\par ";
             else if (started && row.Text[0] == '/' && pendingBreak.Length == 0) pendingBreak = @"\par ";
-            if (Chord.IsMatch(text))
+            if (Chord.IsMatch(text) && (text.Length > 1 || text == row.Text)) // a lone letter starting a line or verse is a word (A, E...)
             {
                 // a chord waits for its syllable, after the syllable's line or verse break
                 pendingChords.Append($@"{{\b [{Escape(text)}]}}");
