@@ -82,14 +82,14 @@ public sealed class RevoiceEngine
     private List<RevoiceCandidate> GetRichCandidates(int gmProgram)
     {
         var gmName = GmReference.ProgramNames[gmProgram];
-        var personalityName = GmReference.GetFactoryCategory(gmProgram);
-        var legacyName = personalityName.Replace("Factory/", "Legacy/");
+        var factoryCategory = GmReference.GetFactoryCategory(gmProgram);
+        var legacyCategory = factoryCategory.Replace("Factory/", "Legacy/");
 
-        var factory = _db.InCategory(personalityName)
+        var factory = _db.InCategory(factoryCategory)
             .Select(s => new RevoiceCandidate(s, ScoreRich(gmProgram, gmName, s)))
             .OrderByDescending(c => c.Score)
             .ToList();
-        var legacy = _db.InCategory(legacyName)
+        var legacy = _db.InCategory(legacyCategory)
             .Select(s => new RevoiceCandidate(s, ScoreRich(gmProgram, gmName, s)))
             .OrderByDescending(c => c.Score)
             .ToList();
@@ -109,12 +109,12 @@ public sealed class RevoiceEngine
 
         // Always guarantee the program's own GM program matches (as in safe mode) are present;
         // they go first if the best rich match is below 30.
-        var safe = GetSafeCandidates(gmProgram).Where(safe => !ranked.Any(c => c.Sound == safe.Sound)).ToList();
+        var safe = GetSafeCandidates(gmProgram).Where(candidate => !ranked.Any(c => c.Sound == candidate.Sound)).ToList();
         if (ranked.Count == 0 || ranked[0].Score < 30)
-            ranked.InsertRange(0, safe.Select(safe => safe with { Score = 31 }));
+            ranked.InsertRange(0, safe.Select(c => c with { Score = 31 }));
         else
             // If rich is high enough, add safe candidates with -1 just as a tail fallback.
-            ranked.AddRange(safe.Select(safe => safe with { Score = -1 }));
+            ranked.AddRange(safe.Select(c => c with { Score = -1 }));
 
         return ranked;
     }
