@@ -40,7 +40,7 @@ public static class ExportService
             if (ch == 9) continue;
             int total = globalTranspose + rows[ch].Transpose;
             if (total == 0) continue;
-            note.NoteNumber = (SevenBitNumber)(byte)Math.Clamp(note.NoteNumber + total, 0, 127);
+            note.NoteNumber = (SevenBitNumber)Math.Clamp(note.NoteNumber + total, 0, 127);
         }
 
         if (anyOverride)
@@ -51,16 +51,16 @@ public static class ExportService
                 var events = new List<MidiEvent>();
                 foreach (ChannelRow r in rows.Where(r => r.HasData))
                 {
-                    var ch = (FourBitNumber)(byte)r.Channel;
+                    var ch = (FourBitNumber)r.Channel;
                     var ps = r.MappedSound;
                     if (ps != null)
                     {
-                        events.Add(new ControlChangeEvent((SevenBitNumber)0, (SevenBitNumber)(byte)ps.Cc00) { Channel = ch });
-                        events.Add(new ControlChangeEvent((SevenBitNumber)32, (SevenBitNumber)(byte)ps.Cc32) { Channel = ch });
-                        events.Add(new ProgramChangeEvent((SevenBitNumber)(byte)ps.Pc) { Channel = ch });
+                        events.Add(new ControlChangeEvent((SevenBitNumber)0, (SevenBitNumber)ps.Cc00) { Channel = ch });
+                        events.Add(new ControlChangeEvent((SevenBitNumber)32, (SevenBitNumber)ps.Cc32) { Channel = ch });
+                        events.Add(new ProgramChangeEvent((SevenBitNumber)ps.Pc) { Channel = ch });
                     }
-                    if (r.VolumeOverridden) events.Add(new ControlChangeEvent((SevenBitNumber)7, (SevenBitNumber)(byte)Math.Clamp((int)r.Volume, 0, 127)) { Channel = ch });
-                    if (r.PanOverridden) events.Add(new ControlChangeEvent((SevenBitNumber)10, (SevenBitNumber)(byte)Math.Clamp((int)r.Pan, 0, 127)) { Channel = ch });
+                    if (r.VolumeOverridden) events.Add(new ControlChangeEvent((SevenBitNumber)7, (SevenBitNumber)Math.Clamp((int)r.Volume, 0, 127)) { Channel = ch });
+                    if (r.PanOverridden) events.Add(new ControlChangeEvent((SevenBitNumber)10, (SevenBitNumber)Math.Clamp((int)r.Pan, 0, 127)) { Channel = ch });
                 }
                 return events;
             }
