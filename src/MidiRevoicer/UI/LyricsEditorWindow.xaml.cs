@@ -210,14 +210,14 @@ public partial class LyricsEditorWindow : FluentWindow
             }
             // slova rozdeli na slabiky: trailing space = konec slova
             var units = new List<string>();
-            var binds = new List<bool>();
+            var wordEnds = new List<bool>();
             foreach (var word in line.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
                 var syls = SplitSyllables(word);
                 for (int k = 0; k < syls.Count; k++)
                 {
                     units.Add(syls[k]);
-                    binds.Add(k == syls.Count - 1);   // posledni slabika slova dostane trailing space
+                    wordEnds.Add(k == syls.Count - 1);   // posledni slabika slova dostane trailing space
                 }
             }
             for (int w = 0; w < units.Count; w++)
@@ -227,7 +227,7 @@ public partial class LyricsEditorWindow : FluentWindow
                 {
                     TimeText = "",
                     TypeName = "Lyric",
-                    Text = prefix + units[w] + (binds[w] ? " " : "")
+                    Text = prefix + units[w] + (wordEnds[w] ? " " : "")
                 });
                 newParagraph = false;
             }
