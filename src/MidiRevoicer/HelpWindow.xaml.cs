@@ -10,7 +10,7 @@ public sealed record HelpSection(string Title, string[] Bullets);
 // One place for all user-facing help text; both languages keep the same sections and bullets.
 public static class HelpContent
 {
-    public static System.Collections.Generic.IReadOnlyList<HelpSection> Get(AppLanguage lang) =>
+    public static IReadOnlyList<HelpSection> Get(AppLanguage lang) =>
         lang == AppLanguage.English ? English : Czech;
 
     private static readonly HelpSection[] Czech =
